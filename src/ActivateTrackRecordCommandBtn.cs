@@ -1,7 +1,6 @@
 using Microsoft.Windows.Controls.Ribbon;
 using WELNEVEL.NAVIS.Commons;
 using WELNEVEL.NAVIS.Commons.TrueScreenManagement;
-using WELNEVEL.NAVIS.Commons.UndoRedoFramework;
 using WELNEVEL.NAVIS.Modules.MapModuleAPI;
 using System;
 using System.Windows;

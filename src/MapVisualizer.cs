@@ -3,18 +3,13 @@ using NLog;
 using NLog.LayoutRenderers.Wrappers;
 using WELNEVEL.MapSuiteEx.ProjectionExtensions;
 using WELNEVEL.NAVIS.Commons.TrueScreenManagement;
-using WELNEVEL.NAVIS.Commons.UndoRedoFramework;
-using WELNEVEL.NAVIS.Commons.Utils;
 using WELNEVEL.NAVIS.Modules.MapModuleAPI;
-using WELNEVEL.SystemEx.Enumeration.Serialization;
 using WELNEVEL.SystemEx.Extension.StringExtensions;
-using WELNEVEL.SystemEx.Geometry;
 using WELNEVEL.NAVIS.NavisDb;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel.Composition;
-using System.Data.Entity.Infrastructure;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -28,8 +23,6 @@ using WELNEVEL.SystemEx;
 using WELNEVEL.SystemEx.WPF;
 using WELNEVEL.MapSuiteEx;
 using WELNEVEL.SystemEx.Localization.XamlMarkupExtension;
-using WELNEVEL.NAVIS.Controls.IconLoader;
-using WELNEVEL.SystemEx.Async.Guards;
 using ThinkGeo.MapSuite.Core;
 
 namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {

@@ -13,7 +13,6 @@ using System.Runtime.CompilerServices;
 using System.Collections.Concurrent;
 using System.Windows.Media;
 using System.Windows;
-using WELNEVEL.MapSuiteEx.PolylineEditor;
 using WELNEVEL.MapSuiteEx.ProjectionExtensions;
 using NLog;
 

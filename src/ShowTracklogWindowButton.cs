@@ -1,5 +1,4 @@
 using WELNEVEL.NAVIS.Commons.TrueScreenManagement;
-using WELNEVEL.NAVIS.Commons.TrueScreenManagement.Events;
 using System;
 using System.ComponentModel.Composition;
 using System.Windows.Controls;

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Data;
 using WELNEVEL.SystemEx;
-using WELNEVEL.SystemEx.Threading;
 using WELNEVEL.SystemEx.Localization;
 using System.Windows.Media.Imaging;
 using WELNEVEL.SystemEx.IO;
@@ -431,7 +430,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
         {
             // The recording track is excluded. ToList copies the matches, so DeleteTrack can
             // change AllTracks while the loop runs.
-            List<Track> tracks = _model.AllTracks.Where(t => t.TrackId != _properties.RecordingTrackId.Value 
+            List<Track> tracks = _model.AllTracks.Where(t => t.TrackId != _properties.RecordingTrackId 
                 && (!t.DistanceTraveled.HasValue || (t.DistanceTraveled.HasValue && t.DistanceTraveled.Value < DISTANCE_NEAR_ZERO))).ToList();
             if (tracks.Count > 0)
             {
@@ -645,7 +644,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             bool? dlgResult = wizard.ShowDialog();
             if (dlgResult.HasValue && dlgResult.Value)
             {
-                if (OnNewRoute != null) OnNewRoute(this, new NewRouteEventArgs(track.TrackId));
+                if (OnNewRoute != null) OnNewRoute(this, new NewRouteEventArgs(wizard.RouteId));
             }
         }
 
