@@ -27,6 +27,11 @@ namespace Example
         /// </summary>
         private static readonly string[] FixFields = { "longitude", "latitude", "speed", "course", "altitude" };
 
+        private static string BackupFileName
+        {
+            get { return NavisDAO.FileName + ".bak"; }
+        }
+
         [STAThread]
         public static void Main(string[] args)
         {
@@ -113,20 +118,20 @@ namespace Example
         private static void Backup(IEventManager events)
         {
             RaiseBackupEvent(events, "beforeExport");
-            File.Copy(NavisDAO.FileName, NavisDAO.FileName + ".bak", true);
+            File.Copy(NavisDAO.FileName, BackupFileName, true);
             RaiseBackupEvent(events, "afterExport");
         }
 
         private static void Restore(IEventManager events)
         {
-            if (!File.Exists(NavisDAO.FileName + ".bak"))
+            if (!File.Exists(BackupFileName))
             {
                 MessageBox.Show("There is no backup to restore.");
                 return;
             }
 
             RaiseBackupEvent(events, "beforeImport");
-            File.Copy(NavisDAO.FileName + ".bak", NavisDAO.FileName, true);
+            File.Copy(BackupFileName, NavisDAO.FileName, true);
             NavisDAO.Reload();
             RaiseBackupEvent(events, "afterImport");
         }

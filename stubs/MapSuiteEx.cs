@@ -42,14 +42,12 @@ namespace WELNEVEL.MapSuiteEx.ProjectionExtensions
             point.Y = projected.Y;
         }
 
-        public static PointShape Project(this PointShape point, int fromSrs, int toSrs)
+        /// <summary>
+        /// A new shape of the same type in toSrs.
+        /// </summary>
+        public static T Project<T>(this T shape, int fromSrs, int toSrs) where T : BaseShape
         {
-            return (PointShape)Singleton<CachedProjection>.Instance.GetProjection(fromSrs, toSrs).ConvertToExternalProjection(point);
-        }
-
-        public static RectangleShape Project(this RectangleShape rectangle, int fromSrs, int toSrs)
-        {
-            return (RectangleShape)Singleton<CachedProjection>.Instance.GetProjection(fromSrs, toSrs).ConvertToExternalProjection(rectangle);
+            return (T)Singleton<CachedProjection>.Instance.GetProjection(fromSrs, toSrs).ConvertToExternalProjection(shape);
         }
 
         /// <summary>

@@ -181,6 +181,11 @@ namespace ThinkGeo.MapSuite.Core
 
         public bool IsInTransaction { get; private set; }
 
+        private bool IsProjected
+        {
+            get { return Projection != null && Projection.IsOpen; }
+        }
+
         public void Open()
         {
             if (!File.Exists(ShapePathFileName))
@@ -203,8 +208,7 @@ namespace ThinkGeo.MapSuite.Core
         {
             if (!IsInTransaction)
                 throw new InvalidOperationException("AddFeature needs a transaction");
-            bool projected = Projection != null && Projection.IsOpen;
-            _addedFeatures.Add(new Feature(projected ? Projection.ConvertToInternalProjection(shape) : shape, columnValues));
+            _addedFeatures.Add(new Feature(IsProjected ? Projection.ConvertToInternalProjection(shape) : shape, columnValues));
         }
 
         public void AddFeature(Feature feature)
@@ -260,9 +264,8 @@ namespace ThinkGeo.MapSuite.Core
                 throw new InvalidOperationException("The feature source is not open");
 
             ShapefileWriterOptions options;
-            bool projected = Projection != null && Projection.IsOpen;
             return ReadFile(ShapePathFileName, out options).Select(f => new Feature(
-                projected ? Projection.ConvertToExternalProjection(f.GetShape()) : f.GetShape(),
+                IsProjected ? Projection.ConvertToExternalProjection(f.GetShape()) : f.GetShape(),
                 columns == null ? f.ColumnValues : f.ColumnValues.Where(c => columns.Contains(c.Key)).ToDictionary(c => c.Key, c => c.Value))).ToList();
         }
 
