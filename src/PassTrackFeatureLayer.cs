@@ -138,14 +138,17 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                     }
                     finally
                     {
-                        base.FeatureSource.CommitTransaction();
+                        // Nothing is left to commit after a rollback.
+                        if (base.FeatureSource.IsInTransaction)
+                            base.FeatureSource.CommitTransaction();
                     }
                 }
                 catch (Exception ex)
                 {
                     logger.ErrorException(null, ex);
 
-                    base.FeatureSource.RollbackTransaction();
+                    if (base.FeatureSource.IsInTransaction)
+                        base.FeatureSource.RollbackTransaction();
                     retVal = false;
                 }
                 finally

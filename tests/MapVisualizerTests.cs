@@ -59,6 +59,9 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin.Tests
             Assert.Equal("90", stored.ColumnValues["COG"]);
             Assert.Equal("5", stored.ColumnValues["SOG"]);
             Assert.Contains(REC_TRACK_LAYER_KEY, _map.Refreshed);
+
+            // A track whose files are missing takes no point, and the layer says so.
+            Assert.False(NewLayer(8, ShapeFileReadWriteMode.ReadWrite).AddTrackPoint(Position(14.5, 50.1), 8));
         }
 
         [Fact]

@@ -198,8 +198,13 @@ namespace ThinkGeo.MapSuite.Core
             IsOpen = false;
         }
 
+        /// <summary>
+        /// Needs an open source, as every caller opens it first.
+        /// </summary>
         public void BeginTransaction()
         {
+            if (!IsOpen)
+                throw new InvalidOperationException("The feature source is not open");
             _addedFeatures.Clear();
             IsInTransaction = true;
         }
@@ -217,12 +222,13 @@ namespace ThinkGeo.MapSuite.Core
         }
 
         /// <summary>
-        /// Appends the added features to the file.
+        /// Appends the added features to the file. Like a rollback, it needs a transaction, which
+        /// is why callers check IsInTransaction first.
         /// </summary>
         public void CommitTransaction()
         {
             if (!IsInTransaction)
-                return;
+                throw new InvalidOperationException("No transaction is in progress");
 
             ShapefileWriterOptions options;
             List<Feature> features = ReadFile(ShapePathFileName, out options);
@@ -236,6 +242,8 @@ namespace ThinkGeo.MapSuite.Core
         /// </summary>
         public void RollbackTransaction()
         {
+            if (!IsInTransaction)
+                throw new InvalidOperationException("No transaction is in progress");
             _addedFeatures.Clear();
             IsInTransaction = false;
         }
