@@ -129,7 +129,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                 if (_IsDateFilterActive != value)
                 {
                     _IsDateFilterActive = value;
-                    PropertyChanged.Raise(() => DateFromFilter);
+                    PropertyChanged.Raise(() => IsDateFilterActive);
                 }
             }
         }
@@ -408,6 +408,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                         arguments.Add(TrackShapeFileColumns.SOG.ToString(), pos.SOG.ToString());
 
                     shapeFileFeatLayer.FeatureSource.AddFeature(pos.ProjectedPosition, arguments);
+                    retVal = true;
                 }
                 catch (Exception ex)
                 {
@@ -424,12 +425,12 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                                 shapeFileFeatLayer.FeatureSource.CommitTransaction();
                             }
                             shapeFileFeatLayer.Close();
-                            retVal = true;
                         }
                     }
                     catch (Exception ex)
                     {
                         logger.ErrorException("", ex);
+                        retVal = false;
                     }
                 }
             }
