@@ -10,6 +10,8 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin.Tests
         public void LocaliseGivesTheResourceText()
         {
             Assert.Equal("Track log", ATranslator<TH>.Localise("L_TRACK_LOG"));
+            // The plug-in's strongly typed resources read the same texts.
+            Assert.Equal("Track log", Resources.title);
         }
 
         /// <summary>
