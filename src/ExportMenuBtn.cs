@@ -23,7 +23,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             {
                 Path = "PlanningTab/ImportExportGroup",
                 Index = -1,
-                MenuType = WELNEVEL.Framework.Rawe.Core.MenuControlType.Standard
+                MenuType = WELNEVEL.Framework.Rawe.Core.MenuControlType.Ribbon
             };
         }
 

@@ -234,11 +234,11 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {
             var columns = new List<DbfColumn>();
             columns.Add(new DbfColumn(TrackShapeFileColumns.TrackId.ToString(), DbfColumnType.Character, 6, 0));
             columns.Add(new DbfColumn(TrackShapeFileColumns.PosDate.ToString(), DbfColumnType.Character, 20, 0));
-            // Numeric width is sizeof(Double), which is 8 characters, with 0 decimals. Fractional
-            // values are therefore not kept in these columns.
-            columns.Add(new DbfColumn(TrackShapeFileColumns.Altitude.ToString(), DbfColumnType.Numeric, sizeof(Double),0));
-            columns.Add(new DbfColumn(TrackShapeFileColumns.COG.ToString(),      DbfColumnType.Numeric, sizeof(Double),0));
-            columns.Add(new DbfColumn(TrackShapeFileColumns.SOG.ToString(),      DbfColumnType.Numeric, sizeof(Double),0));
+            // Numeric width is sizeof(Double), which is 8 characters, with 2 decimals, so fractional
+            // values are kept to a hundredth.
+            columns.Add(new DbfColumn(TrackShapeFileColumns.Altitude.ToString(), DbfColumnType.Numeric, sizeof(Double),2));
+            columns.Add(new DbfColumn(TrackShapeFileColumns.COG.ToString(),      DbfColumnType.Numeric, sizeof(Double),2));
+            columns.Add(new DbfColumn(TrackShapeFileColumns.SOG.ToString(),      DbfColumnType.Numeric, sizeof(Double),2));
 
             ShapeFileFeatureLayer.CreateShapeFile(ShapeFileType.Point, fileName, columns);
             
@@ -307,14 +307,13 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {
                     {
                        OpenLogShapeFile(track, brushColor, symbolSize);
                     }
+
+                    IsPassTrackVisible = true;
                 }
                 catch (Exception e)
                 {
                     logger.ErrorException(null, e);
                 }
-
-                IsPassTrackVisible = true;
-
             }
             else
             {  

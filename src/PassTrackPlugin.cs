@@ -178,6 +178,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                                 // old one. This runs on the window's dispatcher thread.
                                 _trackMgrWindow.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => { 
                                     _trackMgrWindow.Dao = null; 
+                                    _dao.Dispose();
                                     _dao = new NavisDAO(); 
                                     _trackMgrWindow.Dao = _dao;
                                     _trackMgrWindow.AfterDbLoad();

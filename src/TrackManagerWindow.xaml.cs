@@ -333,13 +333,13 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             }
             try
             {
+                Action voidTrackLogAddPoint = null;
+
                 // This shares _lockObjectRec with StartTrackRecording and CloseTrackRecording, so
                 // a fix is never applied while a track is being opened or closed. The field is
                 // static, so every instance of this window uses the same lock.
                 lock (_lockObjectRec)
                 {
-                    Action voidTrackLogAddPoint = null;
-
                     // This is measured before SetCurrentGpsPosition replaces the current position,
                     // so it is the age of the last stored point, not of this fix.
                     TimeSpan time_delta = DateTime.Now - _model.LastGpsPointTime;
@@ -377,19 +377,22 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                             }
                             else
                             {
-                                // Off the UI thread, the point is added synchronously through the
-                                // dispatcher, so the lock is held until the model holds the point.
-                                this.Dispatcher.Invoke(
-                                    voidTrackLogAddPoint = new Action(delegate
+                                // Off the UI thread, the point is added through the dispatcher
+                                // after the lock is released, since the UI thread may be waiting
+                                // for the lock to start or close recording.
+                                voidTrackLogAddPoint = new Action(delegate
                                     {
                                         if (_model.IsRecordingReady) _model.AddGPSPoint((float)distTraveled);
-                                    })
-                                    );
+                                    });
                             }
 
                         }
                     }
                 }
+
+                // Synchronous, so this fix is stored before the next one replaces the position.
+                if (voidTrackLogAddPoint != null)
+                    this.Dispatcher.Invoke(voidTrackLogAddPoint);
             }
             finally
             {
@@ -794,8 +797,9 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                 using (StreamWriter sw = new StreamWriter(fileName, false, Encoding.ASCII))
                 {
                     // The file has the track name on its first line, then one line per point in
-                    // the form lon,lat,"yyyy-MM-dd HH:mm:ssZ", for example 15.5,49.0,"…Z". The DLS
-                    // text import reads the coordinates back in this same order.
+                    // the form lon,lat,"yyyy-MM-dd HH:mm:ssZ", for example 15.5,49.0,"…Z", with
+                    // empty quotes for a point with no stored date. The DLS text import reads the
+                    // coordinates back in this same order.
                     sw.WriteLine(track.Name);
 
                     fs.ForEach(
@@ -807,10 +811,11 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                             PointShape pnt = p.GetShape() as PointShape;
                             if (pnt != null)
                             {
+                                string posDate = p.ColumnValues[TrackShapeFileColumns.PosDate.ToString()];
                                 // Pozn.: Latitude to PRIMARY axe Y
                                 //        Longitude to PRIMARY axe x
                                 sw.WriteLine(string.Format("{0},{1},\"{2}\"", pnt.X.ToString(CultureInfo.InvariantCulture), pnt.Y.ToString(CultureInfo.InvariantCulture),
-                                    DateTime.FromBinary(long.Parse(p.ColumnValues[TrackShapeFileColumns.PosDate.ToString()])).ToUniversalTime().ToString("u"))); // UTC
+                                    string.IsNullOrEmpty(posDate) ? string.Empty : DateTime.FromBinary(long.Parse(posDate)).ToUniversalTime().ToString("u"))); // UTC
                             }
                         }
                         );
@@ -878,18 +883,32 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
         #endregion Export Tracks
 
         #region Import Tracks
+        /// <summary>
+        /// An import that failed in its worker is shown as ImportTracksCmd shows one that failed
+        /// at once. The tracks stored before the failure stay, so the list is still refreshed.
+        /// </summary>
+        private void ShowImportError(Exception error)
+        {
+            if (error == null)
+                return;
+
+            logger.ErrorException(error.Message, error);
+            System.Windows.MessageBox.Show(ATranslator<TH>.Localise("M_IMPORT_FAILED") + " " + error.Message);
+        }
+
         public void ImportTracksFromGpx(string fileName)
         {
             if (!File.Exists(fileName))
                 return;
 
             // If the file is missing, this returns silently. Saving and Refresh happen in
-            // RunWorkerCompleted, after the worker has written every track.
+            // RunWorkerCompleted, after the worker has ended.
             BackgroundWorker importWorker = new BackgroundWorker();
             importWorker.DoWork += (o, ea) => DoImportTracksFromGpx(fileName);
             importWorker.RunWorkerCompleted += (object o, RunWorkerCompletedEventArgs ea) =>
             {
                 MainWindow.IsBusy = false;
+                ShowImportError(ea.Error);
                 _dao.SaveChanges();
                 Model.Refresh();
             };
@@ -908,6 +927,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             importWorker.RunWorkerCompleted += (object o, RunWorkerCompletedEventArgs ea) =>
             {
                 MainWindow.IsBusy = false;
+                ShowImportError(ea.Error);
                 _dao.SaveChanges();
                 Model.Refresh();
             };
@@ -927,6 +947,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             {
                 MainWindow.IsBusy = false;
                 MainWindow.IsBusyCancelEnabled = false;
+                ShowImportError(ea.Error);
                 _dao.SaveChanges();
                 Model.Refresh();
             };
@@ -961,7 +982,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                     foreach (Track track in tracks)
                     {
                         // Track header
-                        sw.WriteLine(String.Format(GPX_FILE_TRACK_HEADER_TEMPLATE, track.Name, track.TrackNotes, "Navis"));
+                        sw.WriteLine(String.Format(GPX_FILE_TRACK_HEADER_TEMPLATE, System.Security.SecurityElement.Escape(track.Name), System.Security.SecurityElement.Escape(track.TrackNotes), "Navis"));
 
                         // Track points
                         IEnumerable<Feature> fs = GetTrackFeatures(track);
@@ -1089,6 +1110,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                     track.MaxY = (float)maxY;
                     track.StartDate = startDate;
                     track.EndDate = endDate;
+                    dao.SaveChanges();
                     // The index is built only after all points are written to the shape file.
                     ShapeFileFeatureLayer.BuildIndexFile(_mapVisualizer.GetShapeFileName(track.TrackId));
                 }
@@ -1137,7 +1159,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                                 track.MaxY = (float)maxY;
                                 track.DistanceTraveled = (float)distTraveled;
 
-                                _dao.SaveChanges();
+                                dao.SaveChanges();
 
                                 // Complete shape file
                                 ShapeFileFeatureLayer.BuildIndexFile(_mapVisualizer.GetShapeFileName(track.TrackId));
@@ -1211,7 +1233,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                         track.MaxY = (float)maxY;
                         track.DistanceTraveled = (float)distTraveled;
 
-                        _dao.SaveChanges();
+                        dao.SaveChanges();
 
                         // Complete shape file
                         ShapeFileFeatureLayer.BuildIndexFile(_mapVisualizer.GetShapeFileName(track.TrackId));
@@ -1374,7 +1396,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                         track.EndDate = trackdate; // Last item in track
                     }
 
-                    _dao.SaveChanges();
+                    dao.SaveChanges();
 
                     // Complete shape file
                     ShapeFileFeatureLayer.BuildIndexFile(_mapVisualizer.GetShapeFileName(track.TrackId));
@@ -1560,7 +1582,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             {
                 if (closedDeltaTime.TotalSeconds > _minTooltipDelay)
                 {
-                    if (_previousMapTooltipX != MapView.MouseWgsX && _previousMapTooltipY != MapView.MouseWgsY)
+                    if (_previousMapTooltipX != MapView.MouseWgsX || _previousMapTooltipY != MapView.MouseWgsY)
                     {
                         _tooltip.IsEnabled = false;
                         _tooltip.IsEnabled = true;
