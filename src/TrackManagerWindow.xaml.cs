@@ -705,8 +705,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                 }
                 catch (Exception exc)
                 {
-                    logger.ErrorException(exc.Message, exc);
-                    System.Windows.MessageBox.Show(ATranslator<TH>.Localise("M_IMPORT_FAILED") + " " + exc.Message);
+                    ShowImportError(exc);
                 }
             }
         }
@@ -884,8 +883,9 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
 
         #region Import Tracks
         /// <summary>
-        /// An import that failed in its worker is shown as ImportTracksCmd shows one that failed
-        /// at once. The tracks stored before the failure stay, so the list is still refreshed.
+        /// Shows an import that failed at once in ImportTracksCmd or later in its worker; null means
+        /// no failure. After a worker's failure the tracks stored so far stay, so the list is still
+        /// refreshed.
         /// </summary>
         private void ShowImportError(Exception error)
         {
