@@ -923,7 +923,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                 return;
 
             BackgroundWorker importWorker = new BackgroundWorker();
-            importWorker.DoWork += (o, ea) => DoImportTracksFroDlsText(fileName);
+            importWorker.DoWork += (o, ea) => DoImportTracksFromDlsText(fileName);
             importWorker.RunWorkerCompleted += (object o, RunWorkerCompletedEventArgs ea) =>
             {
                 MainWindow.IsBusy = false;
@@ -1117,7 +1117,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             }
         }
 
-        private void DoImportTracksFroDlsText(string fileName)
+        private void DoImportTracksFromDlsText(string fileName)
         {
             using (NavisDAO dao = new NavisDAO())
             { 
@@ -1192,15 +1192,15 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                             if (strCoords.Length <= 2)
                                 break;
 
-                            double latitude = 0.0, longtitude = 0.0;
+                            double latitude = 0.0, longitude = 0.0;
                             // The order is longitude, then latitude, which matches the text
                             // export. A line whose fields are not numbers is skipped. TryParse
                             // uses the current culture.
-                            if (double.TryParse(strCoords[0], out longtitude) && double.TryParse(strCoords[1], out latitude))
+                            if (double.TryParse(strCoords[0], out longitude) && double.TryParse(strCoords[1], out latitude))
                             {
                                 // Add trkpt
                                 GpsPositionRecord rec = new GpsPositionRecord();
-                                rec.GpsCoord = new Coordinate(longtitude, latitude);
+                                rec.GpsCoord = new Coordinate(longitude, latitude);
                                 rec.ProjectedPosition = rec.GpsCoord.Project(this.MapView.MapSRS);
 
                                 Model.AddTrackPoint(rec, track.TrackId, MapView.MapSRS);
