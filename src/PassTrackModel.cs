@@ -35,7 +35,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
 
         private DateTime _dateFromFilter = DateTime.Now;
         private DateTime _dateToFilter = DateTime.Now;
-        private bool _IsDateFilterActive = false;
+        private bool _isDateFilterActive = false;
 
         private DateTime _lastGpsPointTime;
 
@@ -122,13 +122,13 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
         {
             get
             {
-                return _IsDateFilterActive;
+                return _isDateFilterActive;
             }
             set
             {
-                if (_IsDateFilterActive != value)
+                if (_isDateFilterActive != value)
                 {
-                    _IsDateFilterActive = value;
+                    _isDateFilterActive = value;
                     PropertyChanged.Raise(() => IsDateFilterActive);
                 }
             }

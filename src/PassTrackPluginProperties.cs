@@ -34,8 +34,8 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             TrackSymbolSize = DEFAULT_TRACK_SYMBOL_SIZE;
             // Auto start and auto continue both default to true from the same constant, so
             // changing that constant changes both.
-            TrackRecordingAutoStart = DEFAULT_AUTO_CONTINUE_TRACK_;
-            TrackAutoContinue = DEFAULT_AUTO_CONTINUE_TRACK_;
+            TrackRecordingAutoStart = DEFAULT_AUTO_CONTINUE_TRACK;
+            TrackAutoContinue = DEFAULT_AUTO_CONTINUE_TRACK;
         }
 
 
@@ -63,7 +63,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
         private const int DEFAULT_RECORDING_INTERVAL = 15;
         private const int DEFAULT_RECORDING_STOP_AFTER = 10;
         private const int DEFAULT_TRACK_SYMBOL_SIZE = 8;
-        private const bool DEFAULT_AUTO_CONTINUE_TRACK_ = true;
+        private const bool DEFAULT_AUTO_CONTINUE_TRACK = true;
 
         [LocalizedDisplayNameAttribute("TRACK_REC_AUTO_START", typeof (TH))]
         [LocalizedDescriptionAttribute("TRACK_REC_AUTO_START_D", typeof (TH))]

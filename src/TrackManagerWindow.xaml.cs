@@ -116,13 +116,13 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             get { return true; }
         }
 
-        private bool isWindowVisible;
+        private bool _isWindowVisible;
         public bool IsWindowVisible
         {
-            get { return isWindowVisible; }
+            get { return _isWindowVisible; }
             set
             {
-                isWindowVisible = value; PropertyChanged.Raise(() => IsWindowVisible);
+                _isWindowVisible = value; PropertyChanged.Raise(() => IsWindowVisible);
             }
         }
 
