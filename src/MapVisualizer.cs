@@ -176,10 +176,10 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {
             {
                 var nearestFeature = features.FirstOrDefault();  //take first
 
-                long tickStr;
+                long posDateBinary;
                 // PosDate holds DateTime binary ticks as text and TrackId holds an int. Both must
                 // parse or the lookup counts as failed.
-                result = (long.TryParse(nearestFeature.ColumnValues[TrackShapeFileColumns.PosDate.ToString()], out tickStr) &&
+                result = (long.TryParse(nearestFeature.ColumnValues[TrackShapeFileColumns.PosDate.ToString()], out posDateBinary) &&
                          int.TryParse(nearestFeature.ColumnValues[TrackShapeFileColumns.TrackId.ToString()], out trackId)
                          );
                 if (result)
@@ -205,7 +205,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {
                         logger.ErrorException("Old shape format", e);
                     }
 
-                    positionRecord.GpsTime = DateTime.FromBinary(tickStr);
+                    positionRecord.GpsTime = DateTime.FromBinary(posDateBinary);
                         positionRecord.ProjectedPosition = nearestFeature.GetShape() as PointShape;
 
                         // Shapes come back in map coordinates because the layer projection is
@@ -333,8 +333,8 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {
 
             GeoColor geoColor = GeoColor.FromArgb(brushColor.Color.A, brushColor.Color.R, brushColor.Color.G, brushColor.Color.B);
 
-            var pointStyleRed = new PointStyle(PointSymbolType.Circle, new GeoSolidBrush(geoColor), symbolSize);
-            trackLayer.ZoomLevelSet.ZoomLevel01.CustomStyles.Add(pointStyleRed);
+            var pointStyle = new PointStyle(PointSymbolType.Circle, new GeoSolidBrush(geoColor), symbolSize);
+            trackLayer.ZoomLevelSet.ZoomLevel01.CustomStyles.Add(pointStyle);
             trackLayer.ZoomLevelSet.ZoomLevel01.ApplyUntilZoomLevel = ApplyUntilZoomLevel.Level20;
 
             trackLayer.IsVisible = true;
@@ -476,8 +476,8 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {
 
             GeoColor geoColor = GeoColor.FromArgb(brushColor.Color.A,brushColor.Color.R,brushColor.Color.G,brushColor.Color.B);
 
-            var pointStyleRed = new PointStyle(PointSymbolType.Circle, new GeoSolidBrush(geoColor), symbolSize);
-            trackLayer.ZoomLevelSet.ZoomLevel01.CustomStyles.Add(pointStyleRed);
+            var pointStyle = new PointStyle(PointSymbolType.Circle, new GeoSolidBrush(geoColor), symbolSize);
+            trackLayer.ZoomLevelSet.ZoomLevel01.CustomStyles.Add(pointStyle);
             trackLayer.ZoomLevelSet.ZoomLevel01.ApplyUntilZoomLevel = ApplyUntilZoomLevel.Level20;
 
             trackLayer.IsVisible = true;

@@ -333,7 +333,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
             }
             try
             {
-                Action voidTrackLogAddPoint = null;
+                Action addTrackPoint = null;
 
                 // This shares _lockObjectRec with StartTrackRecording and CloseTrackRecording, so
                 // a fix is never applied while a track is being opened or closed. The field is
@@ -380,7 +380,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                                 // Off the UI thread, the point is added through the dispatcher
                                 // after the lock is released, since the UI thread may be waiting
                                 // for the lock to start or close recording.
-                                voidTrackLogAddPoint = new Action(delegate
+                                addTrackPoint = new Action(delegate
                                     {
                                         if (_model.IsRecordingReady) _model.AddGPSPoint((float)distTraveled);
                                     });
@@ -391,8 +391,8 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                 }
 
                 // Synchronous, so this fix is stored before the next one replaces the position.
-                if (voidTrackLogAddPoint != null)
-                    this.Dispatcher.Invoke(voidTrackLogAddPoint);
+                if (addTrackPoint != null)
+                    this.Dispatcher.Invoke(addTrackPoint);
             }
             finally
             {
@@ -653,21 +653,21 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
 
         private void ExportAllTracksCmd()
         {
-            var projectNewFileDlg = new Microsoft.Win32.SaveFileDialog();
+            var fileDialog = new Microsoft.Win32.SaveFileDialog();
 
-            projectNewFileDlg.AddExtension = true;
-            projectNewFileDlg.OverwritePrompt = true;
-            projectNewFileDlg.FileName = ATranslator<TH>.Localise("TRACK_MGR_CAPTION"); // Default file name
-            projectNewFileDlg.Filter = ATranslator<TH>.Localise("GPX_FILE_FILTER");
+            fileDialog.AddExtension = true;
+            fileDialog.OverwritePrompt = true;
+            fileDialog.FileName = ATranslator<TH>.Localise("TRACK_MGR_CAPTION"); // Default file name
+            fileDialog.Filter = ATranslator<TH>.Localise("GPX_FILE_FILTER");
 
-            if (projectNewFileDlg.ShowDialog() == true)
+            if (fileDialog.ShowDialog() == true)
             {
                 // FilterIndex is 1-based and follows the order of entries in the localized filter
                 // string; only the first entry, GPX, is exported.
-                switch (projectNewFileDlg.FilterIndex)
+                switch (fileDialog.FilterIndex)
                 {
                     case 1:
-                        ExportTracksToGpx(_model.AllTracks, projectNewFileDlg.FileName);
+                        ExportTracksToGpx(_model.AllTracks, fileDialog.FileName);
                         break;
                     default:
                         System.Windows.MessageBox.Show(ATranslator<TH>.Localise("M_NOT_SUPPORTED_FILE"));
@@ -678,25 +678,25 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
 
         private void ImportTracksCmd()
         {
-            var projectNewFileDlg = new Microsoft.Win32.OpenFileDialog();
-            projectNewFileDlg.Filter = ATranslator<TH>.Localise("TRACK_FILE_FILTER");
+            var fileDialog = new Microsoft.Win32.OpenFileDialog();
+            fileDialog.Filter = ATranslator<TH>.Localise("TRACK_FILE_FILTER");
 
-            if (projectNewFileDlg.ShowDialog() == true)
+            if (fileDialog.ShowDialog() == true)
             {
                 try
                 {
                     // These cases must match the entry order of TRACK_FILE_FILTER: GPX, DLS text,
                     // DLS Access.
-                    switch (projectNewFileDlg.FilterIndex)
+                    switch (fileDialog.FilterIndex)
                     {
                         case 1:
-                            ImportTracksFromGpx(projectNewFileDlg.FileName);
+                            ImportTracksFromGpx(fileDialog.FileName);
                             break;
                         case 2:
-                            ImportTracksFromDlsText(projectNewFileDlg.FileName);
+                            ImportTracksFromDlsText(fileDialog.FileName);
                             break;
                         case 3:
-                            ImportTracksFromDlsMdb(projectNewFileDlg.FileName);
+                            ImportTracksFromDlsMdb(fileDialog.FileName);
                             break;
                         default:
                             System.Windows.MessageBox.Show(ATranslator<TH>.Localise("M_NOT_SUPPORTED_FILE"));
@@ -716,29 +716,29 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
         /// <param name="track">Selected track</param>
         private void ExportTrackCmd(Track track)
         {
-            var projectNewFileDlg = new Microsoft.Win32.SaveFileDialog();
+            var fileDialog = new Microsoft.Win32.SaveFileDialog();
 
-            projectNewFileDlg.AddExtension = true;
-            projectNewFileDlg.OverwritePrompt = true;
+            fileDialog.AddExtension = true;
+            fileDialog.OverwritePrompt = true;
             // The default name ends with the track id, giving the caption followed by "-42" for
             // track 42.
-            projectNewFileDlg.FileName = ATranslator<TH>.Localise("TRACK_MGR_CAPTION") + "-" + track.TrackId; // Default file name
-            projectNewFileDlg.Filter = ATranslator<TH>.Localise("EXPORT_FILE_FILTER");
+            fileDialog.FileName = ATranslator<TH>.Localise("TRACK_MGR_CAPTION") + "-" + track.TrackId; // Default file name
+            fileDialog.Filter = ATranslator<TH>.Localise("EXPORT_FILE_FILTER");
 
-            if (projectNewFileDlg.ShowDialog() == true)
+            if (fileDialog.ShowDialog() == true)
             {
                 // These cases must match the entry order of EXPORT_FILE_FILTER: GPX, shapefile,
                 // text.
-                switch (projectNewFileDlg.FilterIndex)
+                switch (fileDialog.FilterIndex)
                 {
                     case 1:
-                        ExportTrackToGpx(track, projectNewFileDlg.FileName);
+                        ExportTrackToGpx(track, fileDialog.FileName);
                         break;
                     case 2:
-                        ExportTrackToShp(track, projectNewFileDlg.FileName);
+                        ExportTrackToShp(track, fileDialog.FileName);
                         break;
                     case 3:
-                        ExportTrackToAscii(track, projectNewFileDlg.FileName);
+                        ExportTrackToAscii(track, fileDialog.FileName);
                         break;
                     default:
                         System.Windows.MessageBox.Show(ATranslator<TH>.Localise("M_NOT_SUPPORTED_FILE"));
