@@ -253,7 +253,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {
         {
             var fileName = GetShapeFileName(id);
             string baseMask = Path.GetDirectoryName(fileName);
-            string mask = @Path.GetFileNameWithoutExtension(fileName) + @".*";
+            string mask = Path.GetFileNameWithoutExtension(fileName) + @".*";
             FileInfo fi = new FileInfo(Path.ChangeExtension(fileName, ".dbf"));
 
             // Only the .dbf is tested for an exclusive lock. If it is held, for example by an open
@@ -265,7 +265,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {
 
             // Deletes every sibling file with the same base name, such as .shp, .shx, .dbf and
             // index files.
-            var files = Directory.EnumerateFiles(baseMask, mask).Select(file => file);
+            var files = Directory.EnumerateFiles(baseMask, mask);
             foreach (var file in files)
             { 
                 File.Delete(file);
@@ -412,8 +412,7 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin {
             #endregion
 
             string filename = "track_" + id + ".shp";
-            string pathFilename = Path.Combine(fileLocation, filename);
-            return pathFilename;
+            return Path.Combine(fileLocation, filename);
         }
 
         #endregion

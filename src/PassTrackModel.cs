@@ -218,9 +218,8 @@ namespace WELNEVEL.NAVIS.Plugins.PassTrackPlugin
                 // Average speed is distance in MetersToMiles units divided by the hours since
                 // StartDate. For example, 10 after 2 h gives 5. It uses the distance before this
                 // point is added.
-                var avg = (RecordingTrack.DistanceTraveled.HasValue ? (float)DistanceConverter.MetersToMiles(RecordingTrack.DistanceTraveled.Value) : 0f)
+                RecordingTrack.AverageSpeed = (RecordingTrack.DistanceTraveled.HasValue ? (float)DistanceConverter.MetersToMiles(RecordingTrack.DistanceTraveled.Value) : 0f)
                     / (RecordingTrack.StartDate.HasValue ? (float)DateTime.Now.Subtract(RecordingTrack.StartDate.Value).TotalSeconds / 3600f : 0f);
-                RecordingTrack.AverageSpeed = avg;
                 RecordingTrack.DistanceTraveled += distTraveled;
                 RecordingTrack.PntCount += 1;
 
